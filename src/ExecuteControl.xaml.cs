@@ -239,9 +239,11 @@ namespace ControllerInitialization.Controls
                 initializeControllerOpen.Visibility = Visibility.Hidden;
                 initializeControllerDesc.Visibility = Visibility.Hidden;
                 initializeControllerProg.Visibility = Visibility.Hidden;
+                downloadVersion.Visibility = Visibility.Visible;
                 downloadVersionOpen.Visibility = Visibility.Visible;
                 downloadVersionDesc.Visibility = Visibility.Visible;
                 downloadVersionProg.Visibility = Visibility.Visible;
+                installVersion.Visibility = Visibility.Visible;
                 installVersionOpen.Visibility = Visibility.Visible;
                 installVersionDesc.Visibility = Visibility.Visible;
                 installVersionProg.Visibility = Visibility.Visible;
@@ -1231,7 +1233,7 @@ namespace ControllerInitialization.Controls
                     finally
                     {
                         tryCounter--;
-                        Task.Delay(1000);
+                        Task.Delay(1000).Wait();
                     }
                 }
                 Configuration.SelectedSDCard.DriveLetter = driveChar;
