@@ -64,7 +64,7 @@ namespace LANRERO.ControllerInitialization.Model.Classes
                     client.Connect();
                     result = RunAsRoot(client, MakeUpdateDirectoryCommand);
                     if (result == SSHResult.Success)
-                        result = Upload(connectionInfo, updateFile, UpdateFile, progress) ? SSHResult.Success : SSHResult.UploadFailed;
+                        result = TryUpload(connectionInfo, updateFile, UpdateFile, progress);
                     if (result == SSHResult.Success)
                         result = RunAsRoot(client, ReadyCommand);
                     if (result == SSHResult.Success)
@@ -112,23 +112,28 @@ namespace LANRERO.ControllerInitialization.Model.Classes
         }
 
         /// <summary>
-        /// Uploads a file over SFTP; false when the upload fails.
+        /// Uploads a file over SFTP; throws when the upload fails.
         /// </summary>
-        internal static bool Upload(ConnectionInfo connectionInfo, string localFile, string remoteFile, Action<ulong> progress)
+        internal static void Upload(ConnectionInfo connectionInfo, string localFile, string remoteFile, Action<ulong> progress)
+        {
+            using (var sftp = new SftpClient(connectionInfo))
+            using (FileStream input = File.OpenRead(localFile))
+            {
+                sftp.Connect();
+                sftp.UploadFile(input, remoteFile, progress);
+            }
+        }
+
+        private static SSHResult TryUpload(ConnectionInfo connectionInfo, string localFile, string remoteFile, Action<ulong> progress)
         {
             try
             {
-                using (var sftp = new SftpClient(connectionInfo))
-                using (FileStream input = File.OpenRead(localFile))
-                {
-                    sftp.Connect();
-                    sftp.UploadFile(input, remoteFile, progress);
-                }
-                return true;
+                Upload(connectionInfo, localFile, remoteFile, progress);
+                return SSHResult.Success;
             }
             catch (Exception)
             {
-                return false;
+                return SSHResult.UploadFailed;
             }
         }
     }

@@ -51,8 +51,7 @@ namespace LANRERO.ControllerInitialization.Model.Phoenix
         private void Upload(ConnectionInfo connectionInfo, string localFile, string remoteFile, Action<string> log)
         {
             log(string.Format("Übertrage {0} ...{1}", Path.GetFileName(localFile), Environment.NewLine));
-            if (!SSHHelper.Upload(connectionInfo, localFile, remoteFile, null))
-                throw new IOException(string.Format("Die Datei {0} konnte nicht übertragen werden.", localFile));
+            SSHHelper.Upload(connectionInfo, localFile, remoteFile, null);
         }
 
         private void Run(SshClient client, string command, Action<string> log)
