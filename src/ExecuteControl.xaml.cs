@@ -104,6 +104,7 @@ namespace ControllerInitialization.Controls
                         case Controller.LVCPlus:
                         case Controller.Delta:
                         case Controller.Mini:
+                        case Controller.Sigma:
                             DownloadImage(); //The installation will be forked at this point
                             break;
                         case Controller.Phoenix:
@@ -197,7 +198,7 @@ namespace ControllerInitialization.Controls
                         {
                             if (Configuration.Controller != Controller.Delta)
                             {
-                                if (Configuration.Controller != Controller.Mini)
+                                if (Configuration.Controller != Controller.Mini && Configuration.Controller != Controller.Sigma)
                                 {
                                     verifyController.Visibility = Visibility.Visible;
                                     verifyControllerOpen.Visibility = Visibility.Visible;
@@ -212,7 +213,7 @@ namespace ControllerInitialization.Controls
                 {
                     if (Configuration.Controller != Controller.Delta)
                     {
-                        if (Configuration.Controller != Controller.Mini)
+                        if (Configuration.Controller != Controller.Mini && Configuration.Controller != Controller.Sigma)
                         {
                             verifyController.Visibility = Visibility.Visible;
                             verifyControllerOpen.Visibility = Visibility.Visible;
@@ -731,6 +732,7 @@ namespace ControllerInitialization.Controls
                     downloadVersionDone.Visibility = Visibility.Hidden;
                     downloadVersionFail.Visibility = Visibility.Visible;
                     RemoveFileSafe(imageFileFull);
+                    ConvertedParentWindow.buttonBack.IsEnabled = true;
                     return;
                 }
                 else if (e.Error != null)
@@ -777,17 +779,23 @@ namespace ControllerInitialization.Controls
 
                 disk = new DiskRaw(new char[] { Configuration.SelectedSDCard.DriveLetter });
                 await disk.WipeFileSystemAndPartitions();
+                disk.Dispose();
+                disk = null;
                 FormatDrive_CommandLine(Configuration.SelectedSDCard.DriveLetter, "", "FAT32");
-                formatSD = true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show(string.Format("{0}", ex.Message), "Bereinigung fehlgeschlagen");
-                ConvertedParentWindow.buttonBack.IsEnabled = true;
+                this.Dispatcher.Invoke(new Action(() => ConvertedParentWindow.buttonBack.IsEnabled = true));
                 return;
             }
 
-            InstallImage();
+            //Runs on the UI thread like the end of the image download, so only the later of the two writes the image
+            this.Dispatcher.Invoke(new Action(() =>
+            {
+                formatSD = true;
+                InstallImage();
+            }));
         }
 
         private bool FormatDrive_CommandLine(char driveLetter, string label = "", string fileSystem = "NTFS", bool quickFormat = true, bool enableCompression = false, int? clusterSize = null)
@@ -805,10 +813,12 @@ namespace ControllerInitialization.Controls
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardInput = true;
 
-            var process = Process.Start(psi);
-            process.StandardInput.WriteLine();
-            process.WaitForExit();
-            return true;
+            using (var process = Process.Start(psi))
+            {
+                process.StandardInput.WriteLine();
+                process.WaitForExit();
+                return process.ExitCode == 0;
+            }
         }
 
         public void InstallImage()
@@ -843,6 +853,7 @@ namespace ControllerInitialization.Controls
 
             try
             {
+                disk?.Dispose();
                 disk = new DiskZip(new char[] { Configuration.SelectedSDCard.DriveLetter });
                 initWriteResult = disk.InitWriteImageToDevice(imageFileFull);
             }
@@ -996,6 +1007,14 @@ namespace ControllerInitialization.Controls
         private void CopyEXEFinished(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             (sender as BackgroundWorker).Dispose();
+            if (e.Error != null)
+            {
+                MessageBox.Show(GetExcMessages("Beim Kopieren des Installers auf die SD Karte ist ein Fehler aufgetreten", e.Error));
+                initializeControllerOpen.Visibility = Visibility.Hidden;
+                initializeControllerFail.Visibility = Visibility.Visible;
+                ConvertedParentWindow.buttonBack.IsEnabled = true;
+                return;
+            }
 
             string autorunText = "[AutoRun]" + Environment.NewLine +
                                  "OPEN=SetupRuntimeWindows.EXE" + Environment.NewLine +
@@ -1200,7 +1219,7 @@ namespace ControllerInitialization.Controls
             }));
         }
 
-        private void CopyUpdateCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        private async void CopyUpdateCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             try
             {
@@ -1233,7 +1252,7 @@ namespace ControllerInitialization.Controls
                     finally
                     {
                         tryCounter--;
-                        Task.Delay(1000).Wait();
+                        await Task.Delay(1000);
                     }
                 }
                 Configuration.SelectedSDCard.DriveLetter = driveChar;
