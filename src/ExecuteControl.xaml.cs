@@ -31,7 +31,7 @@ namespace ControllerInitialization.Controls
         private bool updateExists = false;
         private bool firmwareDownload = false;
         private Disk _disk;
-        private int _previousProzess;
+        private int _previousProgress;
         private ulong RuntimeSize;
 
         public Configuration Configuration { get; set; }
@@ -440,7 +440,7 @@ namespace ControllerInitialization.Controls
 
                 Console.WriteLine("Starte Download der benötigten Firmware:");
                 Console.Write("Prozess: ");
-                _previousProzess = -1;
+                _previousProgress = -1;
                 Downloader client = new Downloader();
                 client.ProgressChanged += imageClient_DownloadProgressChanged;
                 client.Completed += imageClient_DownloadFirmwareCompleted;
@@ -537,7 +537,7 @@ namespace ControllerInitialization.Controls
 
                 Console.WriteLine("Starte Download der benötigten Dateien:");
                 Console.Write("Prozess: ");
-                _previousProzess = -1;
+                _previousProgress = -1;
                 Downloader client = new Downloader();
                 client.ProgressChanged += imageClient_DownloadProgressChanged;
                 client.Completed += imageClient_DownloadFileCompleted;
@@ -571,11 +571,11 @@ namespace ControllerInitialization.Controls
 
                 if (int.Parse(Math.Truncate(percentage).ToString()) % 10 == 0)
                 {
-                    if (_previousProzess < int.Parse(Math.Truncate(percentage).ToString()))
+                    if (_previousProgress < int.Parse(Math.Truncate(percentage).ToString()))
                     {
-                        _previousProzess = int.Parse(Math.Truncate(percentage).ToString());
-                        Console.Write(_previousProzess.ToString() + "% ");
-                        if (_previousProzess == 100)
+                        _previousProgress = int.Parse(Math.Truncate(percentage).ToString());
+                        Console.Write(_previousProgress.ToString() + "% ");
+                        if (_previousProgress == 100)
                         {
                             Console.WriteLine("Download abgeschlossen");
                             Console.WriteLine("");
@@ -1077,7 +1077,7 @@ namespace ControllerInitialization.Controls
                 {
                     if (!string.IsNullOrEmpty(Configuration.SelectedVersion))
                     {
-                        _previousProzess = 0;
+                        _previousProgress = 0;
                         string imageFile = ControllerBL.GetUpdatePrefix((Controller)Configuration.Controller) + "." + Configuration.SelectedVersion + ".zip";
                         string runtimeFull = Path.Combine("Updates", imageFile);
                         switch (Configuration.Action)
@@ -1205,11 +1205,11 @@ namespace ControllerInitialization.Controls
 
                 if (int.Parse(Math.Truncate(percent).ToString()) % 10 == 0)
                 {
-                    if (_previousProzess < int.Parse(Math.Truncate(percent).ToString()))
+                    if (_previousProgress < int.Parse(Math.Truncate(percent).ToString()))
                     {
-                        _previousProzess = int.Parse(Math.Truncate(percent).ToString());
-                        Console.Write(_previousProzess.ToString() + "% ");
-                        if (_previousProzess == 100)
+                        _previousProgress = int.Parse(Math.Truncate(percent).ToString());
+                        Console.Write(_previousProgress.ToString() + "% ");
+                        if (_previousProgress == 100)
                         {
                             Console.WriteLine("Upload abgeschlossen - Update gestartet, bitte warten.");
                             Console.WriteLine("");
