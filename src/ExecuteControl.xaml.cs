@@ -96,8 +96,7 @@ namespace ControllerInitialization.Controls
                     {
                         default:
                             BackupSettings();
-                            Task tmpInstall = new Task(() => { WipeAndFormatCard(); });
-                            tmpInstall.Start();
+                            Task.Run(() => { WipeAndFormatCard(); });
                             DownloadImage(); //The installation will be forked at this point
                             DownloadVersion();
                             break;
@@ -114,8 +113,7 @@ namespace ControllerInitialization.Controls
                             DownloadVersion();
                             break;
                         case Controller.NG03:
-                            Task tmpInstallNG = new Task(() => { WipeAndFormatCard(); });
-                            tmpInstallNG.Start();
+                            Task.Run(() => { WipeAndFormatCard(); });
                             DownloadImage(); //The installation will be forked at this point
                             break;
                     }
@@ -444,11 +442,7 @@ namespace ControllerInitialization.Controls
                 Downloader client = new Downloader();
                 client.ProgressChanged += imageClient_DownloadProgressChanged;
                 client.Completed += imageClient_DownloadFirmwareCompleted;
-                Task completeDownload = new Task(() =>
-                {
-                    client.DownloadFile(imageLocation, imageFileFull);
-                });
-                completeDownload.Start();
+                Task.Run(() => client.DownloadFile(imageLocation, imageFileFull));
             }
             catch (Exception ex)
             {
@@ -541,11 +535,7 @@ namespace ControllerInitialization.Controls
                 Downloader client = new Downloader();
                 client.ProgressChanged += imageClient_DownloadProgressChanged;
                 client.Completed += imageClient_DownloadFileCompleted;
-                Task completeDownload = new Task(() =>
-                {
-                    client.DownloadFile(imageLocation, Path.Combine("Images", imageFile));
-                });
-                completeDownload.Start();
+                Task.Run(() => client.DownloadFile(imageLocation, Path.Combine("Images", imageFile)));
             }
             catch (Exception ex)
             {
@@ -561,11 +551,11 @@ namespace ControllerInitialization.Controls
 
         private void imageClient_DownloadProgressChanged(object sender, DownloadHelperProgressChangedEventArgs e)
         {
-            double bytesIn = double.Parse(e.BytesReceived.ToString());
-            double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            double bytesIn = e.BytesReceived;
+            double totalBytes = e.TotalBytesToReceive;
             double percentage = bytesIn / totalBytes * 100;
 
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 downloadRuntime.Value = int.Parse(Math.Truncate(percentage).ToString());
 
@@ -582,12 +572,12 @@ namespace ControllerInitialization.Controls
                         }
                     }
                 }
-            }));
+            });
         }
 
         private void imageClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 string imageFile = ControllerBL.GetImageFileName((Controller) Configuration.Controller) + ".zip";
                 string imageFileFull = Path.Combine("Images", imageFile);
@@ -622,8 +612,7 @@ namespace ControllerInitialization.Controls
                 {
                     case Controller.Phoenix:
                     case Controller.Omega:
-                        Task tmpInstallFromSD = new Task(() => { InstallPhoenix(); });
-                        tmpInstallFromSD.Start();
+                        Task.Run(() => { InstallPhoenix(); });
                         break;
                     case Controller.LVCPlus:
                     case Controller.Delta:
@@ -635,7 +624,7 @@ namespace ControllerInitialization.Controls
                         InstallImage();
                         break;
                 }
-            }));
+            });
         }
 
         private void DownloadVersion()
@@ -660,11 +649,7 @@ namespace ControllerInitialization.Controls
                     Downloader client = new Downloader();
                     client.ProgressChanged += updateClient_DownloadProgressChanged;
                     client.Completed += updateClient_DownloadFileCompleted;
-                    Task completeDownload = new Task(() =>
-                    {
-                        client.DownloadFile(runtimeLocation, runtimeFileFull);
-                    });
-                    completeDownload.Start();
+                    Task.Run(() => client.DownloadFile(runtimeLocation, runtimeFileFull));
                 }
                 catch (Exception ex)
                 {
@@ -684,13 +669,13 @@ namespace ControllerInitialization.Controls
 
         private void updateClient_DownloadProgressChanged(object sender, DownloadHelperProgressChangedEventArgs e)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
-                double bytesIn = double.Parse(e.BytesReceived.ToString());
-                double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+                double bytesIn = e.BytesReceived;
+                double totalBytes = e.TotalBytesToReceive;
                 double percentage = bytesIn / totalBytes * 100;
                 downloadVersion.Value = int.Parse(Math.Truncate(percentage).ToString());
-            }));
+            });
         }
 
         private static string GetExcMessages(string label, Exception ex)
@@ -719,7 +704,7 @@ namespace ControllerInitialization.Controls
 
         private void updateClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 downloadVersion.Value = 100;
                 string imageFile = ControllerBL.GetUpdatePrefix((Controller)Configuration.Controller) + "." + Configuration.SelectedVersion + ".zip";
@@ -764,7 +749,7 @@ namespace ControllerInitialization.Controls
                         InstallUpdate();
                         break;
                 }
-            }));
+            });
         }
 
         private async Task WipeAndFormatCard()
@@ -785,23 +770,22 @@ namespace ControllerInitialization.Controls
             }
             catch (Exception ex)
             {
-                MessageBox.Show(string.Format("{0}", ex.Message), "Bereinigung fehlgeschlagen");
-                this.Dispatcher.Invoke(new Action(() => ConvertedParentWindow.buttonBack.IsEnabled = true));
+                MessageBox.Show(ex.Message, "Bereinigung fehlgeschlagen");
+                this.Dispatcher.Invoke(() => ConvertedParentWindow.buttonBack.IsEnabled = true);
                 return;
             }
 
             //Runs on the UI thread like the end of the image download, so only the later of the two writes the image
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 formatSD = true;
                 InstallImage();
-            }));
+            });
         }
 
         private bool FormatDrive_CommandLine(char driveLetter, string label = "", string fileSystem = "NTFS", bool quickFormat = true, bool enableCompression = false, int? clusterSize = null)
         {
             string driveLetterFormatted = driveLetter + ":";
-            DriveInfo di = new DriveInfo(driveLetterFormatted);
 
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = "format.com";
@@ -809,7 +793,6 @@ namespace ControllerInitialization.Controls
             psi.WorkingDirectory = Environment.SystemDirectory;
             psi.Arguments = "/FS:" + fileSystem + " /Y /V:" + label + (quickFormat ? " /Q" : "") + ((fileSystem == "NTFS") & enableCompression ? " /C" : "") + ((clusterSize.HasValue) ? " /A:" + clusterSize.Value.ToString() : "") + " " + driveLetterFormatted;
             psi.UseShellExecute = false;
-            psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardInput = true;
 
@@ -900,7 +883,7 @@ namespace ControllerInitialization.Controls
         
         private void Disk_OperationProgressChanged(object sender, OperationProgressChangedEventArgs e)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 if (e.DiskOperation != DiskOperation.Verifying)
                 {
@@ -910,7 +893,7 @@ namespace ControllerInitialization.Controls
                 {
                     verifyController.Value = e.Progress;
                 }
-            }));
+            });
         }
 
         private void Disk_OperationFinished(object sender, OperationFinishedEventArgs e)
@@ -919,7 +902,7 @@ namespace ControllerInitialization.Controls
             {
                 if (e.Exception != null)
                 {
-                    this.Dispatcher.Invoke(new Action(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         if (imageInstalled)
                         {
@@ -937,11 +920,11 @@ namespace ControllerInitialization.Controls
                         }
                         disk.Dispose();
                         disk = null;
-                    }));
+                    });
                 }
                 else if (e.Done)
                 {
-                    this.Dispatcher.Invoke(new Action(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         verifyController.Value = 100;
                         verifyControllerOpen.Visibility = Visibility.Hidden;
@@ -950,18 +933,18 @@ namespace ControllerInitialization.Controls
                         disk = null;
                         imageVerified = true;
                         InstallUpdate();
-                    }));
+                    });
                 }
                 else if((e.DiskOperation & DiskOperation.Verifying) > 0)
                 {
-                    this.Dispatcher.Invoke(new Action(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         initializeController.Value = 100;
                         initializeControllerOpen.Visibility = Visibility.Hidden;
                         initializeControllerDone.Visibility = Visibility.Visible;
                         initializeControllerFail.Visibility = Visibility.Hidden;
                         imageInstalled = true;
-                    }));
+                    });
                 }
             }
             catch
@@ -1004,7 +987,7 @@ namespace ControllerInitialization.Controls
             copySetupTask.StartAsync();
         }
 
-        private void CopyEXEFinished(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        private void CopyEXEFinished(object sender, RunWorkerCompletedEventArgs e)
         {
             (sender as BackgroundWorker).Dispose();
             if (e.Error != null)
@@ -1029,7 +1012,7 @@ namespace ControllerInitialization.Controls
             ConvertedParentWindow.buttonBack.IsEnabled = true;
         }
 
-        private void CopyEXEProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
+        private void CopyEXEProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             initializeController.Value = e.ProgressPercentage;
         }
@@ -1053,20 +1036,20 @@ namespace ControllerInitialization.Controls
                 Console.WriteLine(ex.ToString());
             }
             await Task.Delay(1);
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 ConvertedParentWindow.buttonBack.IsEnabled = true;
                 InstallUpdate();
-            }));
+            });
         }
 
         private void InstallPhoenix_Progress(string log)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 loggingText.Text += log;
                 loggingText.ScrollToEnd();
-            }));
+            });
         }
 
         private void InstallUpdate()
@@ -1096,11 +1079,8 @@ namespace ControllerInitialization.Controls
                                         else
                                         {
                                             RuntimeSize = Convert.ToUInt64(new FileInfo(runtimeFull).Length);
-                                            Task t = Task.Run(() =>
-                                            {
-                                                SSHResult result = runtimeInstaller.UpdateInstallation(runtimeFull, rootConnectInfo,
-                                                    CopyUpdateSSHProgressComplete, CopyUpdateSSHProgressChanged);
-                                            });
+                                            Task.Run(() => runtimeInstaller.UpdateInstallation(runtimeFull, rootConnectInfo,
+                                                    CopyUpdateSSHProgressComplete, CopyUpdateSSHProgressChanged));
                                         }
 
                                         break;
@@ -1129,11 +1109,8 @@ namespace ControllerInitialization.Controls
                                         else
                                         {
                                             RuntimeSize = Convert.ToUInt64(new FileInfo(runtimeFull).Length);
-                                            Task t = Task.Run(() =>
-                                            {
-                                                SSHResult result = runtimeInstaller.UpdateInstallation(runtimeFull, rootConnectInfo,
-                                                    CopyUpdateSSHProgressComplete, CopyUpdateSSHProgressChanged);
-                                            });
+                                            Task.Run(() => runtimeInstaller.UpdateInstallation(runtimeFull, rootConnectInfo,
+                                                    CopyUpdateSSHProgressComplete, CopyUpdateSSHProgressChanged));
                                         }
                                         break;
                                 }
@@ -1167,7 +1144,7 @@ namespace ControllerInitialization.Controls
 
         private void CopyUpdateSSHProgressComplete(SSHResult result)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 if (result == SSHResult.Success)
                 {
@@ -1175,11 +1152,8 @@ namespace ControllerInitialization.Controls
                     installVersionOpen.Visibility = Visibility.Hidden;
                     installVersionDone.Visibility = Visibility.Visible;
                     installVersionFail.Visibility = Visibility.Hidden;
-                    this.Dispatcher.Invoke(new Action(() =>
-                    {
-                        loggingText.Text += "Update erfolgreich abgeschlossen.";
-                        loggingText.ScrollToEnd();
-                    }));
+                    loggingText.Text += "Update erfolgreich abgeschlossen.";
+                    loggingText.ScrollToEnd();
                 }
                 else
                 {
@@ -1190,12 +1164,12 @@ namespace ControllerInitialization.Controls
                     ConvertedParentWindow.buttonBack.IsEnabled = true;
                 }
                 ConvertedParentWindow.buttonBack.IsEnabled = true;
-            }));
+            });
         }
 
         private void CopyUpdateSSHProgressChanged(ulong progress)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 double percent = ((progress * 100) / RuntimeSize);
                 if (percent < 100)
@@ -1216,10 +1190,10 @@ namespace ControllerInitialization.Controls
                         }
                     }
                 }
-            }));
+            });
         }
 
-        private async void CopyUpdateCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        private async void CopyUpdateCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             try
             {
@@ -1227,7 +1201,7 @@ namespace ControllerInitialization.Controls
                 (sender as BackgroundWorker).Dispose();
                 string runtimeFile = ControllerBL.GetUpdatePrefix((Controller)Configuration.Controller) + "." + Configuration.SelectedVersion + ".zip";
                 string runtimeFileFull = Path.Combine("Updates", runtimeFile);
-                char driveChar = Configuration.SelectedSDCard.DriveLetter; ;
+                char driveChar = Configuration.SelectedSDCard.DriveLetter;
                 int tryCounter = 10;
                 Log.Debug("Start looking for right Drive: " + Path.Combine(driveChar.ToString() + @":\", "Assemble"));
                 while (!Directory.Exists(Path.Combine(driveChar.ToString() + @":\", "Assemble")) && tryCounter > 0)
@@ -1285,7 +1259,7 @@ namespace ControllerInitialization.Controls
             }
         }
 
-        private void CopyUpdateProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
+        private void CopyUpdateProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             installVersion.Value = e.ProgressPercentage;
         }
