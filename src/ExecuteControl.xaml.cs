@@ -452,7 +452,6 @@ namespace ControllerInitialization.Controls
                 downloadRuntimeFail.Visibility = Visibility.Visible;
                 ConvertedParentWindow.buttonBack.IsEnabled = true;
                 RemoveFileSafe(imageFileFull);
-                ConvertedParentWindow.buttonBack.IsEnabled = true;
             }
         }
 
@@ -492,7 +491,6 @@ namespace ControllerInitialization.Controls
                     downloadRuntimeOpen.Visibility = Visibility.Hidden;
                     downloadRuntimeDone.Visibility = Visibility.Hidden;
                     downloadRuntimeFail.Visibility = Visibility.Visible;
-                    ConvertedParentWindow.buttonBack.IsEnabled = true;
                     ConvertedParentWindow.buttonBack.IsEnabled = true;
                     return;
                 }
@@ -545,7 +543,6 @@ namespace ControllerInitialization.Controls
                 downloadRuntimeFail.Visibility = Visibility.Visible;
                 ConvertedParentWindow.buttonBack.IsEnabled = true;
                 RemoveFileSafe(imageFileFull);
-                ConvertedParentWindow.buttonBack.IsEnabled = true;
             }
         }
 
@@ -599,13 +596,11 @@ namespace ControllerInitialization.Controls
                     downloadRuntimeDone.Visibility = Visibility.Hidden;
                     downloadRuntimeFail.Visibility = Visibility.Visible;
                     ConvertedParentWindow.buttonBack.IsEnabled = true;
-                    ConvertedParentWindow.buttonBack.IsEnabled = true;
                     return;
                 }
 
                 imageDownload = true;
                 downloadRuntime.Value = 100;
-                downloadRuntimeOpen.Visibility = Visibility.Hidden;
                 downloadRuntimeOpen.Visibility = Visibility.Hidden;
                 downloadRuntimeDone.Visibility = Visibility.Visible;
                 switch (Configuration.Controller)
@@ -1161,7 +1156,6 @@ namespace ControllerInitialization.Controls
                     installVersionDone.Visibility = Visibility.Hidden;
                     installVersionFail.Visibility = Visibility.Visible;
                     MessageBox.Show("Beim upload des Updates ist ein Fehler aufgetreten.");
-                    ConvertedParentWindow.buttonBack.IsEnabled = true;
                 }
                 ConvertedParentWindow.buttonBack.IsEnabled = true;
             });
