@@ -43,7 +43,7 @@ namespace ControllerInitialization.Controls
             // Refreshes once per second so newly scanned devices and port results appear without
             // user action.
             AutoRefresh.Interval = new TimeSpan(0, 0, 1);
-            AutoRefresh.Tick += new EventHandler(AutoRefresh_Tick);
+            AutoRefresh.Tick += AutoRefresh_Tick;
             InitializeComponent();
             
             this.Unloaded += NetworkSelection_Unloaded;
@@ -81,8 +81,7 @@ namespace ControllerInitialization.Controls
 
             // The filter sits on the default view of the scanner's collection, so every refresh,
             // from the timer or a text change, re-runs it.
-            CollectionView CView = (CollectionView)CollectionViewSource.GetDefaultView(networkDevices.ItemsSource);
-            CView.Filter = DeviceFilter;
+            CollectionViewSource.GetDefaultView(networkDevices.ItemsSource).Filter = DeviceFilter;
         }
 
         /// <summary>
@@ -91,21 +90,21 @@ namespace ControllerInitialization.Controls
         /// </summary>
         private bool DeviceFilter(object item)
         {
-            var device = item as Lorralor.Assemble.View.Common.Device;
+            var device = item as Device;
 
-            bool Ip = false;
-            bool HostName = false;
-            bool port = false;
+            bool ipMatches = false;
+            bool hostNameMatches = false;
+            bool portMatches = false;
 
             if (!String.IsNullOrEmpty(filterIp.Text))
             {
                 if (device.IpAddress.Contains(filterIp.Text))
                 {
-                    Ip = true;
+                    ipMatches = true;
                 }
             }
             else
-                Ip = true;
+                ipMatches = true;
 
             if (!String.IsNullOrEmpty(filterHostName.Text))
             {
@@ -113,11 +112,11 @@ namespace ControllerInitialization.Controls
                 // non-empty host filter.
                 if (!String.IsNullOrEmpty(device.HostName) && device.HostName.ToLower().Contains(filterHostName.Text.ToLower()))
                 {
-                    HostName = true;
+                    hostNameMatches = true;
                 }
             }
             else
-                HostName = true;
+                hostNameMatches = true;
 
             if (!String.IsNullOrEmpty(filterPort.Text))
             {
@@ -126,76 +125,76 @@ namespace ControllerInitialization.Controls
                 // empty tokens that fall to the default case.
                 var ports = filterPort.Text.Split(' ');
 
-                foreach (string item1 in ports)
+                foreach (string portNumber in ports)
                 {
-                    switch (item1)
+                    switch (portNumber)
                     {
                         case "50000":
                             {
                                 // Port state is nullable; an unscanned (null) port counts as
                                 // closed.
                                 if (device.Port50000.HasValue && device.Port50000.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "22":
                             {
                                 if (device.Port22.HasValue && device.Port22.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "80":
                             {
                                 if (device.Port80.HasValue && device.Port80.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "502":
                             {
                                 if (device.Port502.HasValue && device.Port502.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "47808":
                             {
                                 if (device.Port47808.HasValue && device.Port47808.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "3671":
                             {
                                 if (device.Port3671.HasValue && device.Port3671.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "500":
                             {
                                 if (device.Port500.HasValue && device.Port500.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "801":
                             {
                                 if (device.Port801.HasValue && device.Port801.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "300":
                             {
                                 if (device.Port300.HasValue && device.Port300.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "48898":
                             {
                                 if (device.Port48898.HasValue && device.Port48898.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         case "41100":
                             {
                                 if (device.Port41100.HasValue && device.Port41100.Value)
-                                    port = true;
+                                    portMatches = true;
                                 break;
                             }
                         // Unknown or partial numbers match nothing, so typing an unlisted port
@@ -206,9 +205,9 @@ namespace ControllerInitialization.Controls
                 }
             }
             else
-                port = true;
+                portMatches = true;
 
-            if (Ip && HostName && port)
+            if (ipMatches && hostNameMatches && portMatches)
                 return true;
             else
                 return false;
@@ -226,7 +225,7 @@ namespace ControllerInitialization.Controls
         private void networkDevices_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Clearing the selection sets the controller to null, which disables Next.
-            Configuration.SelectedController = ((ListView)e.OriginalSource).SelectedItem as Lorralor.Assemble.View.Common.Device;
+            Configuration.SelectedController = ((ListView)e.OriginalSource).SelectedItem as Device;
 
             if (Configuration.SelectedController != null)
             {
