@@ -416,9 +416,9 @@ namespace ControllerInitialization.Controls
 
         private void DownloadFirmware()
         {
-            string imageFile = ControllerBL.GetFirmwareFileName((Controller)Configuration.Controller);
-            string imageLocation = "https://downloads.vendor.example/Images/" + imageFile;
-            string imageFileFull = Path.Combine("Images", imageFile);
+            string firmwareFile = ControllerBL.GetFirmwareFileName((Controller)Configuration.Controller);
+            string firmwareLocation = "https://downloads.vendor.example/Images/" + firmwareFile;
+            string firmwareFileFull = Path.Combine("Images", firmwareFile);
 
             if (Configuration.Controller == Controller.Phoenix || Configuration.Controller == Controller.Omega)
             {
@@ -430,7 +430,7 @@ namespace ControllerInitialization.Controls
                 if (!Directory.Exists("Images"))
                     Directory.CreateDirectory("Images");
 
-                var lockers = LockTools.FindLockers(imageFileFull);
+                var lockers = LockTools.FindLockers(firmwareFileFull);
                 foreach (var locker in lockers)
                 {
                     locker.Kill();
@@ -442,7 +442,7 @@ namespace ControllerInitialization.Controls
                 Downloader client = new Downloader();
                 client.ProgressChanged += imageClient_DownloadProgressChanged;
                 client.Completed += imageClient_DownloadFirmwareCompleted;
-                Task.Run(() => client.DownloadFile(imageLocation, imageFileFull));
+                Task.Run(() => client.DownloadFile(firmwareLocation, firmwareFileFull));
             }
             catch (Exception ex)
             {
@@ -451,7 +451,7 @@ namespace ControllerInitialization.Controls
                 downloadRuntimeDone.Visibility = Visibility.Hidden;
                 downloadRuntimeFail.Visibility = Visibility.Visible;
                 ConvertedParentWindow.buttonBack.IsEnabled = true;
-                RemoveFileSafe(imageFileFull);
+                RemoveFileSafe(firmwareFileFull);
             }
         }
 
@@ -472,8 +472,8 @@ namespace ControllerInitialization.Controls
         {
             this.Dispatcher.Invoke(() =>
             {
-                string imageFile = ControllerBL.GetFirmwareFileName((Controller)Configuration.Controller);
-                string imageFileFull = Path.Combine("Images", imageFile);
+                string firmwareFile = ControllerBL.GetFirmwareFileName((Controller)Configuration.Controller);
+                string firmwareFileFull = Path.Combine("Images", firmwareFile);
 
                 if (e.Cancelled)
                 {
@@ -481,7 +481,7 @@ namespace ControllerInitialization.Controls
                     downloadRuntimeOpen.Visibility = Visibility.Hidden;
                     downloadRuntimeDone.Visibility = Visibility.Hidden;
                     downloadRuntimeFail.Visibility = Visibility.Visible;
-                    RemoveFileSafe(imageFileFull);
+                    RemoveFileSafe(firmwareFileFull);
                     ConvertedParentWindow.buttonBack.IsEnabled = true;
                     return;
                 }
@@ -702,8 +702,8 @@ namespace ControllerInitialization.Controls
             this.Dispatcher.Invoke(() =>
             {
                 downloadVersion.Value = 100;
-                string imageFile = ControllerBL.GetUpdatePrefix((Controller)Configuration.Controller) + "." + Configuration.SelectedVersion + ".zip";
-                string imageFileFull = Path.Combine("Updates", imageFile);
+                string runtimeFile = ControllerBL.GetUpdatePrefix((Controller)Configuration.Controller) + "." + Configuration.SelectedVersion + ".zip";
+                string runtimeFileFull = Path.Combine("Updates", runtimeFile);
 
                 if (e.Cancelled)
                 {
@@ -711,7 +711,7 @@ namespace ControllerInitialization.Controls
                     downloadVersionOpen.Visibility = Visibility.Hidden;
                     downloadVersionDone.Visibility = Visibility.Hidden;
                     downloadVersionFail.Visibility = Visibility.Visible;
-                    RemoveFileSafe(imageFileFull);
+                    RemoveFileSafe(runtimeFileFull);
                     ConvertedParentWindow.buttonBack.IsEnabled = true;
                     return;
                 }
@@ -1056,8 +1056,8 @@ namespace ControllerInitialization.Controls
                     if (!string.IsNullOrEmpty(Configuration.SelectedVersion))
                     {
                         _previousProgress = 0;
-                        string imageFile = ControllerBL.GetUpdatePrefix((Controller)Configuration.Controller) + "." + Configuration.SelectedVersion + ".zip";
-                        string runtimeFull = Path.Combine("Updates", imageFile);
+                        string runtimeFile = ControllerBL.GetUpdatePrefix((Controller)Configuration.Controller) + "." + Configuration.SelectedVersion + ".zip";
+                        string runtimeFull = Path.Combine("Updates", runtimeFile);
                         switch (Configuration.Action)
                         {
                             case LANREROAction.Install:
@@ -1065,8 +1065,8 @@ namespace ControllerInitialization.Controls
                                 {
                                     case Controller.Phoenix:
                                     case Controller.Omega:
-                                        SSHHelper runtimeInstaller = new SSHHelper();
-                                        ConnectionInfo rootConnectInfo = runtimeInstaller.GetRootConnectInfo(Configuration.SelectedController.IpAddress, "<root-password>", true);
+                                        SSHHelper sshHelper = new SSHHelper();
+                                        ConnectionInfo rootConnectInfo = sshHelper.GetRootConnectInfo(Configuration.SelectedController.IpAddress, "<root-password>", true);
                                         if (rootConnectInfo == null)
                                         {
                                             MessageBox.Show(string.Format("Es konnte keine Verbindung zu {0} aufgebaut werden.", Configuration.SelectedController.IpAddress), "Keine Verbindung");
@@ -1074,7 +1074,7 @@ namespace ControllerInitialization.Controls
                                         else
                                         {
                                             RuntimeSize = Convert.ToUInt64(new FileInfo(runtimeFull).Length);
-                                            Task.Run(() => runtimeInstaller.UpdateInstallation(runtimeFull, rootConnectInfo,
+                                            Task.Run(() => sshHelper.UpdateInstallation(runtimeFull, rootConnectInfo,
                                                     CopyUpdateSSHProgressComplete, CopyUpdateSSHProgressChanged));
                                         }
 
@@ -1095,8 +1095,8 @@ namespace ControllerInitialization.Controls
                                     case Controller.Phoenix:
                                     case Controller.Omega:
                                     default:
-                                        SSHHelper runtimeInstaller = new SSHHelper();
-                                        ConnectionInfo rootConnectInfo = runtimeInstaller.GetRootConnectInfo(Configuration.SelectedController.IpAddress, "<root-password>", true);
+                                        SSHHelper sshHelper = new SSHHelper();
+                                        ConnectionInfo rootConnectInfo = sshHelper.GetRootConnectInfo(Configuration.SelectedController.IpAddress, "<root-password>", true);
                                         if (rootConnectInfo == null)
                                         {
                                             MessageBox.Show(string.Format("Es konnte keine Verbindung zu {0} aufgebaut werden.", Configuration.SelectedController.IpAddress), "Keine Verbindung");
@@ -1104,7 +1104,7 @@ namespace ControllerInitialization.Controls
                                         else
                                         {
                                             RuntimeSize = Convert.ToUInt64(new FileInfo(runtimeFull).Length);
-                                            Task.Run(() => runtimeInstaller.UpdateInstallation(runtimeFull, rootConnectInfo,
+                                            Task.Run(() => sshHelper.UpdateInstallation(runtimeFull, rootConnectInfo,
                                                     CopyUpdateSSHProgressComplete, CopyUpdateSSHProgressChanged));
                                         }
                                         break;
@@ -1203,12 +1203,12 @@ namespace ControllerInitialization.Controls
                     try
                     {
                         Disk.GetLogicalDrives();
-                        foreach (char driveChr in DiskRaw.GetLogicalDrives())
+                        foreach (char driveLetter in DiskRaw.GetLogicalDrives())
                         {
-                            if (Directory.Exists(Path.Combine(driveChr.ToString() + @":\", "Assemble")))
+                            if (Directory.Exists(Path.Combine(driveLetter.ToString() + @":\", "Assemble")))
                             {
                                 Log.Debug("Right Drive found: " + Path.Combine(driveChar.ToString() + @":\", "Assemble"));
-                                driveChar = driveChr;
+                                driveChar = driveLetter;
                                 break;
                             }
                         }
