@@ -533,7 +533,7 @@ namespace ControllerInitialization.Controls
                 Downloader client = new Downloader();
                 client.ProgressChanged += imageClient_DownloadProgressChanged;
                 client.Completed += imageClient_DownloadFileCompleted;
-                Task.Run(() => client.DownloadFile(imageLocation, Path.Combine("Images", imageFile)));
+                Task.Run(() => client.DownloadFile(imageLocation, imageFileFull));
             }
             catch (Exception ex)
             {
